@@ -364,7 +364,7 @@ namespace BrileRex
                     else if (!string.IsNullOrWhiteSpace(sActivationCode))
                     {
                         CSysInfo offline = new CSysInfo();
-                        if (offline.CheckAndStoreActivationCode(sActivationCode, sLicenseKey, sAppID))
+                        if (offline.CheckAndStoreActivationCode(sActivationCode, sFingerprint, sAppID))
                             res = 1;
                     }
                 }
@@ -464,7 +464,7 @@ namespace BrileRex
             bool res;
             bool bLicenseValid = true;
 
-            OnlineActivation locallicencecheck = new OnlineActivation();
+            OnlineActivation locallicencecheck = onlineActivation;
             res = locallicencecheck.VerifyLicense(sKey);
             locallicencecheck.GetLastError(ref sLastError, ref iLastErrorCode);
             bLicenseValid = cLicense.CheckErrors(sLastError, iLastErrorCode, sAppID);
