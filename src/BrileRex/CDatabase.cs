@@ -5,7 +5,7 @@ using Mono.Data.Sqlite;
  
 namespace BrileRex
 {
-	internal class CDatabase
+	internal class CDatabase : IDisposable
 	{
 		string strDB ;
 		SqliteConnection db;
@@ -21,11 +21,13 @@ namespace BrileRex
 				string s = "create table if not exists Data (HHJD4091 varchar(20), WW952DDN varchar(20), SD9917HH varchar(20), BA9923H7 varchar(20), BEBAX90S varchar(50), BBGB9877 varchar(20), HA76BK01 varchar(20), CT771X88 varchar(20), HG18HG19 varchar(50), AFG173I7 varchar(50), MMBD8899 varchar(50), ID173P5D varchar(50), R190TTJ1 varchar(1024))";
 				SqliteCommand q = new SqliteCommand(s, db);
 				q.ExecuteNonQuery();
+				q.Dispose();
 				s = "SELECT Count(*) FROM Data";
 				q =new SqliteCommand(s, db);
 				// Convert.ToInt16 throws once the row count passes 32767; the catch below then
 				// reports it.
 				short iFlag = Convert.ToInt16(q.ExecuteScalar());
+				q.Dispose();
 				// Inserts a single row of empty strings only when the table is empty, so later
 				// updates always have a row to change.
 				if (iFlag == 0)
@@ -33,6 +35,7 @@ namespace BrileRex
 					s = "INSERT INTO Data VALUES (\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"\")";
 					q = new SqliteCommand(s, db);
 					q.ExecuteNonQuery();
+					q.Dispose();
 				}
 			}
 			catch(Exception oEx)
@@ -57,6 +60,11 @@ namespace BrileRex
 			{
 			}
 		}
+		public void Dispose()
+		{
+			db.Close();
+			GC.SuppressFinalize(this);
+		}
 		public SqliteConnection Connection
 		{
 			get{ return db ; }
@@ -74,8 +82,8 @@ namespace BrileRex
 			object var;
 			try 
 			{
-				q =new SqliteCommand(sSelect, Connection);
-				var = q.ExecuteScalar();
+				using (q =new SqliteCommand(sSelect, Connection))
+					var = q.ExecuteScalar();
 			}
 			catch(SqliteException oEx)
 			{
@@ -109,10 +117,12 @@ namespace BrileRex
 		{
 			try 
 			{
-				SqliteCommand q =new SqliteCommand(sSQL, Connection);
-				// DDL and updates that match no rows also return false, although they succeeded.
-				if(q.ExecuteNonQuery() > 0)	return true;
-				else	  return false;
+				using (SqliteCommand q =new SqliteCommand(sSQL, Connection))
+				{
+					// DDL and updates that match no rows also return false, although they succeeded.
+					if(q.ExecuteNonQuery() > 0)	return true;
+					else	  return false;
+				}
 			}
 			catch(SqliteException oEx)
 			{

@@ -368,7 +368,8 @@ namespace BrileRex
                         EncryptDecrypt(ref sData, false); //write data encryption
 
                     sData = sData.Replace("'", "''");       // fix for single quote
-                    res = db.ExecuteSQL("Update Data Set " + sValue + "='" + sData + "'");
+                    using (db)
+                        res = db.ExecuteSQL("Update Data Set " + sValue + "='" + sData + "'");
                 }
                 else
                 {
@@ -395,8 +396,8 @@ namespace BrileRex
             {
                 if (bFile == false)
                 {
-                    CDatabase db = new CDatabase(sKey);
-                    sData = db.GetValue("Select " + sValue + " From Data").ToString();
+                    using (CDatabase db = new CDatabase(sKey))
+                        sData = db.GetValue("Select " + sValue + " From Data").ToString();
                     if (!String.IsNullOrWhiteSpace(sData))
                     {
                         if (sValue == KEY_Info1 || sValue == KEY_Info2 || sValue == KEY_Info3 || sValue == KEY_Info4)
