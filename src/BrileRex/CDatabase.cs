@@ -40,9 +40,10 @@ namespace BrileRex
 			}
 			catch(Exception oEx)
 			{
-				// Errors are only shown to the user, so the connection may be null or unopened
-				// afterwards.
+				// Errors are shown to the user, then passed on, so no object is left without an open
+				// connection.
 				MessageBox.Show(oEx.Message);
+				throw;
 			}
 		}
 
