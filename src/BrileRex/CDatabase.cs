@@ -103,8 +103,8 @@ namespace BrileRex
 			SqliteDataReader dr;
 			try 
 			{
-				q =new SqliteCommand(sSelect, Connection);
-				dr = q.ExecuteReader();
+				using (q =new SqliteCommand(sSelect, Connection))
+					dr = q.ExecuteReader();
 
 			}
 			catch(SqliteException oEx)
