@@ -127,6 +127,7 @@ namespace BrileRex
 			base.Dispose(disposing);
 		}
 
+		#region Windows Form Designer generated code
 		private void InitializeComponent()
 		{
 			this.OKButton = new System.Windows.Forms.Button();
@@ -256,7 +257,7 @@ namespace BrileRex
 			this.ResumeLayout(false);
 			this.PerformLayout();
 		}
-		#region Windows Form Designer generated code
+		#endregion
 
 		private void OKButton_Click(object obj, EventArgs e)
 		{
@@ -418,7 +419,6 @@ namespace BrileRex
 			nButtonClicked_ = 0;
 			this.Hide();
 		}
-		#endregion
 		#region Windows Form Variables
 
 		private string Info1Text_;
