@@ -50,10 +50,8 @@ namespace BrileRex
             iDemoType = 0;
             bDefaultDialogs = true;
             sServerAddress = "security.activation-host.example";
-            string s = "Contact your software vendor for an activation code\r\nYour vendor will need the above fingerprint.\r\nEnter the activation code below.";
-            sOfflineUnlockMessage = s;
-            s = "Enter the activation code you were given by your vendor below.";
-            sOnlineActivationMessage = s;
+            sOfflineUnlockMessage = "Contact your software vendor for an activation code\r\nYour vendor will need the above fingerprint.\r\nEnter the activation code below.";
+            sOnlineActivationMessage = "Enter the activation code you were given by your vendor below.";
             sLicenseKeyLabel = "License Key:";
             bInfo1Visible = true;
             sInfo1Label = "Email Address";
@@ -292,10 +290,8 @@ namespace BrileRex
         {
             const string chars = "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
             var random = new Random();
-            var randomString = new string(Enumerable.Repeat(chars, 8)
-                                            .Select(s => s[random.Next(s.Length)]).ToArray());
-
-            sAppID = randomString.ToString();
+            sAppID = new string(Enumerable.Repeat(chars, 8)
+                                  .Select(s => s[random.Next(s.Length)]).ToArray());
         }
 
         private void InitialiseDialogs()
