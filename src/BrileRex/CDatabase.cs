@@ -26,11 +26,11 @@ namespace BrileRex
 				q =new SqliteCommand(s, db);
 				// Convert.ToInt16 throws once the row count passes 32767; the catch below then
 				// reports it.
-				short iFlag = Convert.ToInt16(q.ExecuteScalar());
+				short iRowCount = Convert.ToInt16(q.ExecuteScalar());
 				q.Dispose();
 				// Inserts a single row of empty strings only when the table is empty, so later
 				// updates always have a row to change.
-				if (iFlag == 0)
+				if (iRowCount == 0)
 				{
 					s = "INSERT INTO Data VALUES (\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"\",\"\")";
 					q = new SqliteCommand(s, db);
@@ -72,44 +72,42 @@ namespace BrileRex
 		}
 		public string DBName()
 		{
-			return(db.Database.ToString());
+			return(db.Database);
 		}
 		/// <summary>
 		/// Returns null when SQLite reports an error; other exception types propagate.
 		/// </summary>
 		public object GetValue(string sSelect)
 		{
-			SqliteCommand q;
-			object var;
+			object value;
 			try 
 			{
-				using (q =new SqliteCommand(sSelect, Connection))
-					var = q.ExecuteScalar();
+				using (SqliteCommand q =new SqliteCommand(sSelect, Connection))
+					value = q.ExecuteScalar();
 			}
 			catch(SqliteException oEx)
 			{
-				MessageBox.Show(oEx.Message.ToString(),"CDatabase::GetValue",MessageBoxButtons.OK,MessageBoxIcon.Error);
-				var = null;
+				MessageBox.Show(oEx.Message,"CDatabase::GetValue",MessageBoxButtons.OK,MessageBoxIcon.Error);
+				value = null;
 			}
 
-			return var;
+			return value;
 		}
 		/// <summary>
 		/// The caller must close the returned reader; it is null after an SQLite error.
 		/// </summary>
 		public SqliteDataReader GetReader(string sSelect)
 		{
-			SqliteCommand q;
 			SqliteDataReader dr;
 			try 
 			{
-				using (q =new SqliteCommand(sSelect, Connection))
+				using (SqliteCommand q =new SqliteCommand(sSelect, Connection))
 					dr = q.ExecuteReader();
 
 			}
 			catch(SqliteException oEx)
 			{
-				MessageBox.Show(oEx.Message.ToString(),"CDatabase::GetValue",MessageBoxButtons.OK,MessageBoxIcon.Error);
+				MessageBox.Show(oEx.Message,"CDatabase::GetValue",MessageBoxButtons.OK,MessageBoxIcon.Error);
 				dr = null ;
 			}
 			return dr;
@@ -127,7 +125,7 @@ namespace BrileRex
 			}
 			catch(SqliteException oEx)
 			{
-				MessageBox.Show(oEx.Message.ToString(),"CDatabase::ExecuteSQL",MessageBoxButtons.OK,MessageBoxIcon.Error);
+				MessageBox.Show(oEx.Message,"CDatabase::ExecuteSQL",MessageBoxButtons.OK,MessageBoxIcon.Error);
 				return false;
 			}
 		}
