@@ -14,13 +14,9 @@ namespace BrileRex
 		{
 			if (! string.IsNullOrWhiteSpace(strLog_))
 			{
-				StreamWriter output;
-				string sLogMessage;
-			
-				sLogMessage = "Error (" + DateTime.Now + "): " + sMessage;
-				using (output = new StreamWriter(strLog_, true))
+				using (StreamWriter output = new StreamWriter(strLog_, true))
 				{
-					output.WriteLine(sLogMessage);
+					output.WriteLine("Error (" + DateTime.Now + "): " + sMessage);
 				}
 			}
 		}
@@ -29,13 +25,9 @@ namespace BrileRex
 		{
 			if (!string.IsNullOrWhiteSpace(strLog_))
 			{
-				StreamWriter output;
-				string sLogMessage;
-
-				sLogMessage = "Message (" + DateTime.Now + "): " + sMessage;
-				using (output = new StreamWriter(strLog_, true))
+				using (StreamWriter output = new StreamWriter(strLog_, true))
 				{
-					output.WriteLine(sLogMessage);
+					output.WriteLine("Message (" + DateTime.Now + "): " + sMessage);
 				}
 			}
 		}
@@ -44,13 +36,9 @@ namespace BrileRex
 		{
 			if (!string.IsNullOrWhiteSpace(strLog_))
 			{
-				StreamWriter output;
-				string sLogMessage;
-
-				sLogMessage = "Warning (" + DateTime.Now + "): " + sMessage;
-				using (output = new StreamWriter(strLog_, true))
+				using (StreamWriter output = new StreamWriter(strLog_, true))
 				{
-					output.WriteLine(sLogMessage);
+					output.WriteLine("Warning (" + DateTime.Now + "): " + sMessage);
 				}
 			}
 		}
@@ -59,13 +47,9 @@ namespace BrileRex
 		{
 			if (!string.IsNullOrWhiteSpace(strLog_))
 			{
-				StreamWriter output;
-				string sLogMessage;
-
-				sLogMessage = "Fatal (" + DateTime.Now + "): " + sMessage;
-				using (output = new StreamWriter(strLog_, true))
+				using (StreamWriter output = new StreamWriter(strLog_, true))
 				{
-					output.WriteLine(sLogMessage);
+					output.WriteLine("Fatal (" + DateTime.Now + "): " + sMessage);
 				}
 			}
 		}
