@@ -41,8 +41,7 @@ namespace BrileRex
 
 		private void OKButton_Click(object obj, EventArgs e)
 		{
-			string sActivationCode = ActivationCodeText.Text.Trim();
-			strActivationCode_ = sActivationCode;
+			strActivationCode_ = ActivationCodeText.Text.Trim();
 			this.Hide();
 		}
 
